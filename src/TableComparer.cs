@@ -542,6 +542,17 @@ namespace UltraDBC
             public Int32 destinationLength;
         }
 
+        private class ReadDataParams
+        {
+            public SqlConnection connection;
+            public String schema;
+            public String table;
+            public DataTable dTable;
+            public Boolean isSource;
+            public Boolean exitStatus;
+            public DataColumn[] primaryKeys;
+        }
+
         /// <summary>
         /// Creates insert/update/delete statements for the part of the array
         /// </summary>
