@@ -191,11 +191,11 @@ namespace SqlServerStub
             db.CreateFunction("OBJECT_SCHEMA_NAME", (Int64 id) => objects.TryGetValue(id, out String[] o) ? o[0] : null);
             db.CreateFunction("OBJECT_NAME", (Int64 id) => objects.TryGetValue(id, out String[] o) ? o[1] : null);
 
-            Byte[] program = Encoding.Unicode.GetBytes("SqlServerStub");
+            const String program = "SqlServerStub";
             w.Write((Byte)0xAD);
-            w.Write((UInt16)(10 + program.Length));
-            w.Write(new Byte[] { 1, 0x74, 0, 0, 4, (Byte)(program.Length / 2) });
-            w.Write(program);
+            w.Write((UInt16)(10 + 2 * program.Length));
+            w.Write(new Byte[] { 1, 0x74, 0, 0, 4 });
+            WriteBVarChar(w, program);
             w.Write(new Byte[] { 1, 0, 0, 0 });
             w.Write(new Byte[] { 0xE3, 8, 0, 7, 5 });
             w.Write(Collation);
