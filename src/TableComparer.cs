@@ -278,7 +278,9 @@ namespace UltraDBC
 
             try
             {
-                identityColumnName = GetIdentityColumnName(rpm);
+                // The script runs on the destination, so only its identity column counts.
+                if (!rpm.isSource)
+                    identityColumnName = GetIdentityColumnName(rpm);
                 
                 // Fill must run before the key query, because key column names are resolved
                 // against the columns that Fill creates.
@@ -625,7 +627,8 @@ namespace UltraDBC
             StringBuilder set = new StringBuilder(), where = new StringBuilder();
             foreach (DataColumn col in sourceTable.Columns)
             {
-                if (IsSupportedType(col.DataType))
+                // The server refuses to update an identity column, so it is left out of the set.
+                if (IsSupportedType(col.DataType) && col.ColumnName != identityColumnName)
                 {
                     set.AppendFormat("{0}[{1}] = {2}", (set.Length > 0) ? ", " : "",
                                                        col.ColumnName,

@@ -106,7 +106,7 @@ namespace UltraDBC.Tests
             Assert.Equal(new[]
             {
                 "set identity_insert [dbo].[Customers] on",
-                "Update [dbo].[Customers] Set [Id] = 2, [Tiny] = 5, [Small] = -6, [Big] = 7000000000, [Active] = 0, [Ratio] = 1.5, [Price] = 12.50, " +
+                "Update [dbo].[Customers] Set [Tiny] = 5, [Small] = -6, [Big] = 7000000000, [Active] = 0, [Ratio] = 1.5, [Price] = 12.50, " +
                 "[Born] = '2024-02-03 04:05:06.000', [Code] = '7c9e6679-7425-40de-944b-e07fc1f90ae7', [Name] = 'Bob' where [Id] = 2",
                 "set identity_insert [dbo].[Customers] off"
             }, RunToFile("Customers", "-update").Skip(3));
