@@ -707,14 +707,14 @@ namespace UltraDBC
             if (type == typeof(Boolean))
                 return ((Boolean)value ? "1" : "0");
             else if (type == typeof(String))
-                return String.Format("'{0}'", ((String)value).Replace("'", "''"));    
+                return String.Format("N'{0}'", ((String)value).Replace("'", "''"));    
             else if (type == typeof(int)
                      || type == typeof(long) || type == typeof(byte) || type == typeof(short)
                      || type == typeof(uint) || type == typeof(ulong)
                      || type == typeof(Char) || type == typeof(ushort))
-                return value.ToString();        
+                return Convert.ToString(value, InvCulture);        
             else if (type == typeof(DateTime))
-                return String.Format("'{0:yyyy-MM-dd HH:mm:ss.fff}'", value);
+                return String.Format(InvCulture, "'{0:yyyy-MM-dd HH:mm:ss.fff}'", value);
             else if (type == typeof(Decimal))
                 return ((Decimal)value).ToString(InvCulture);
             else if (type == typeof(float))

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -89,15 +90,25 @@ namespace UltraDBC.Tests
         [Fact]
         public void InsertFormatsEachValueByItsTypeInsideIdentityInsert()
         {
-            Assert.Equal(new[]
+            // Under fi-FI, the culture's formats would give "23.59.59" and U+2212 as the minus sign
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("fi-FI");
+            try
             {
-                "set identity_insert [dbo].[Customers] on",
-                "Insert Into [dbo].[Customers] ([Id], [Tiny], [Small], [Big], [Active], [Ratio], [Price], [Born], [Code], [Name]) " +
-                "Values (3, 255, -32768, -9000000000, 1, -2.25, -99.99, '1999-12-31 23:59:59.997', 'd9428888-122b-11e1-b85c-61cd3cbb3210', 'O''Brien')",
-                "Insert Into [dbo].[Customers] ([Id], [Tiny], [Small], [Big], [Active], [Ratio], [Price], [Born], [Code], [Name]) " +
-                "Values (4, null, null, null, null, null, null, null, null, null)",
-                "set identity_insert [dbo].[Customers] off"
-            }, RunToFile("Customers", "-insert").Skip(3));
+                Assert.Equal(new[]
+                {
+                    "set identity_insert [dbo].[Customers] on",
+                    "Insert Into [dbo].[Customers] ([Id], [Tiny], [Small], [Big], [Active], [Ratio], [Price], [Born], [Code], [Name]) " +
+                    "Values (3, 255, -32768, -9000000000, 1, -2.25, -99.99, '1999-12-31 23:59:59.997', 'd9428888-122b-11e1-b85c-61cd3cbb3210', N'O''Brien')",
+                    "Insert Into [dbo].[Customers] ([Id], [Tiny], [Small], [Big], [Active], [Ratio], [Price], [Born], [Code], [Name]) " +
+                    "Values (4, null, null, null, null, null, null, null, null, null)",
+                    "set identity_insert [dbo].[Customers] off"
+                }, RunToFile("Customers", "-insert").Skip(3));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -107,7 +118,7 @@ namespace UltraDBC.Tests
             {
                 "set identity_insert [dbo].[Customers] on",
                 "Update [dbo].[Customers] Set [Tiny] = 5, [Small] = -6, [Big] = 7000000000, [Active] = 0, [Ratio] = 1.5, [Price] = 12.50, " +
-                "[Born] = '2024-02-03 04:05:06.000', [Code] = '7c9e6679-7425-40de-944b-e07fc1f90ae7', [Name] = 'Bob' where [Id] = 2",
+                "[Born] = '2024-02-03 04:05:06.000', [Code] = '7c9e6679-7425-40de-944b-e07fc1f90ae7', [Name] = N'Bob' where [Id] = 2",
                 "set identity_insert [dbo].[Customers] off"
             }, RunToFile("Customers", "-update").Skip(3));
         }
@@ -204,7 +215,7 @@ namespace UltraDBC.Tests
         {
             Assert.Equal(new[]
             {
-                "Insert Into [dbo].[Pair] ([A], [B], [V]) Values (2, 2, 'y')",
+                "Insert Into [dbo].[Pair] ([A], [B], [V]) Values (2, 2, N'y')",
                 "Delete From [dbo].[Pair] where A = 2 and B = 1"
             }, RunToFile("Pair").Skip(3));
         }
