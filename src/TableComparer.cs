@@ -658,7 +658,7 @@ namespace UltraDBC
         {
             StringBuilder where = new StringBuilder();
             foreach (var pk in destinationPrimaryKeys)
-                where.AppendFormat("{0}{1} = {2}", (where.Length > 0) ? " and " : "",
+                where.AppendFormat("{0}[{1}] = {2}", (where.Length > 0) ? " and " : "",
                                                    pk.ColumnName,
                                                    CreateValue(pk.DataType, dstRow[pk]));
 

@@ -129,7 +129,7 @@ namespace UltraDBC.Tests
             Assert.Equal(new[]
             {
                 "set identity_insert [dbo].[Customers] on",
-                "Delete From [dbo].[Customers] where Id = 5",
+                "Delete From [dbo].[Customers] where [Id] = 5",
                 "set identity_insert [dbo].[Customers] off"
             }, RunToFile("Customers", "-delete").Skip(3));
         }
@@ -145,8 +145,8 @@ namespace UltraDBC.Tests
             Assert.Contains(Program.ExecutableName.Version.ToString(), header);
             Assert.Contains("[" + Server + "].[Source].[dbo].[Customers]", header);
             Assert.Contains("[" + Server + "].[Destination].[dbo].[Customers]", header);
-            Assert.Contains("Delete From [dbo].[Customers] where Id = 5", script);
-            Assert.Contains("Delete From [dbo].[Customers] where Id = 5" + Environment.NewLine, console.ToString());
+            Assert.Contains("Delete From [dbo].[Customers] where [Id] = 5", script);
+            Assert.Contains("Delete From [dbo].[Customers] where [Id] = 5" + Environment.NewLine, console.ToString());
         }
 
         [Fact]
@@ -216,7 +216,7 @@ namespace UltraDBC.Tests
             Assert.Equal(new[]
             {
                 "Insert Into [dbo].[Pair] ([A], [B], [V]) Values (2, 2, N'y')",
-                "Delete From [dbo].[Pair] where A = 2 and B = 1"
+                "Delete From [dbo].[Pair] where [A] = 2 and [B] = 1"
             }, RunToFile("Pair").Skip(3));
         }
     }
