@@ -719,6 +719,8 @@ namespace UltraDBC
                 return ((Decimal)value).ToString(InvCulture);
             else if (type == typeof(float))
                 return ((float)value).ToString("R", InvCulture);
+            else if (type == typeof(double))
+                return ((double)value).ToString("R", InvCulture);
             else if (type == typeof(Guid))
                 return String.Format("'{0:D}'", value);
             else
@@ -751,7 +753,7 @@ namespace UltraDBC
                 || type == typeof(uint) || type == typeof(ulong) || type == typeof(Char) 
                 || type == typeof(short) || type == typeof(int) || type == typeof(long)
                 || type == typeof(String) || type == typeof(DateTime) || type == typeof(decimal)
-                || type == typeof(float) || type == typeof(Boolean) || type == typeof(Guid))
+                || type == typeof(float) || type == typeof(double) || type == typeof(Boolean) || type == typeof(Guid))
                 return true;
             else
                 return false;

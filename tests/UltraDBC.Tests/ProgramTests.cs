@@ -18,8 +18,8 @@ namespace UltraDBC.Tests
             CREATE TABLE Customers (Id INTEGER PRIMARY KEY AUTOINCREMENT, Tiny tinyint, Small smallint, Big bigint,
                 Active bit, Ratio real, Price decimal(10,2), Born datetime, Code uniqueidentifier, Name nvarchar(50));
             INSERT INTO Customers VALUES (1, 1, 2, 3, 1, 0.5, 10, '2024-01-02 03:04:05.123', '0f8fad5b-d9cb-469f-a165-70867728950e', 'Ann');
-            CREATE TABLE Pair (A int, B int, V nvarchar(5), PRIMARY KEY (A, B));
-            INSERT INTO Pair VALUES (1, 1, 'x');
+            CREATE TABLE Pair (A int, B int, V nvarchar(5), W float, PRIMARY KEY (A, B));
+            INSERT INTO Pair VALUES (1, 1, 'x', 0.5);
             CREATE TABLE NoKey (A int);
             CREATE TABLE Numbers (Id int PRIMARY KEY, V int);";
 
@@ -33,12 +33,12 @@ namespace UltraDBC.Tests
                 INSERT INTO Customers VALUES (2, 5, -6, 7000000000, 0, 1.5, 12.5, '2024-02-03 04:05:06.000', '7c9e6679-7425-40de-944b-e07fc1f90ae7', 'Bob'),
                     (3, 255, -32768, -9000000000, 1, -2.25, -99.99, '1999-12-31 23:59:59.997', 'd9428888-122b-11e1-b85c-61cd3cbb3210', 'O''Brien'),
                     (4, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL, NULL);
-                INSERT INTO Pair VALUES (2, 2, 'y');
+                INSERT INTO Pair VALUES (2, 2, 'y', 0.1);
                 INSERT INTO Numbers WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 4500) SELECT i, i FROM n WHERE i % 3 <> 2;");
             CreateDatabase("Destination", Tables + @"
                 INSERT INTO Customers VALUES (2, 5, -6, 7000000000, 0, 1.5, 12.5, '2024-02-03 04:05:06.000', '7c9e6679-7425-40de-944b-e07fc1f90ae7', 'Robert'),
                     (5, 9, 9, 9, 0, 9, 9.99, '2020-01-01 00:00:00.000', 'a9428888-122b-11e1-b85c-61cd3cbb3210', 'Gone');
-                INSERT INTO Pair VALUES (2, 1, 'y');
+                INSERT INTO Pair VALUES (2, 1, 'y', 0.1);
                 INSERT INTO Numbers WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 4500) SELECT i, -i FROM n WHERE i % 3 <> 1;");
         }
 
@@ -215,7 +215,7 @@ namespace UltraDBC.Tests
         {
             Assert.Equal(new[]
             {
-                "Insert Into [dbo].[Pair] ([A], [B], [V]) Values (2, 2, N'y')",
+                "Insert Into [dbo].[Pair] ([A], [B], [V], [W]) Values (2, 2, N'y', 0.1)",
                 "Delete From [dbo].[Pair] where [A] = 2 and [B] = 1"
             }, RunToFile("Pair").Skip(3));
         }
