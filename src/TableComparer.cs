@@ -606,15 +606,15 @@ namespace UltraDBC
             // The flag starts true and is cleared at the first supported column whose values
             // differ. An update is written only in that case. Equals on the boxed values treats
             // two DBNull values as equal.
-            Boolean modified = true;
+            Boolean unchanged = true;
             foreach (DataColumn col in sourceTable.Columns)        
                 if (IsSupportedType(col.DataType) && !(source[col].Equals(destination[col.ColumnName])))
                 {
-                    modified = false;
+                    unchanged = false;
                     break;
                 }
 
-            if (!modified)            
+            if (!unchanged)            
                 CreateUpdateStatement(source);
         }
 
