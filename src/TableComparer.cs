@@ -87,12 +87,12 @@ namespace UltraDBC
         /// <param name="wInfo">Workign info</param>
         /// <param name="printMethod">Which methods is being called for messages</param>
         /// <returns>Success of operation</returns>
-        public Boolean Compare(ParameterInfo wInfo, PrintMethodDelegate printMethod, PrintCounterMethodDelegate printInfo)
+        public Boolean Compare(ParameterInfo wInfo, PrintMethodDelegate printMethod, PrintCounterMethodDelegate printCounter)
         {
             try
             {
                 this.printMethod = printMethod;
-                this.printCounter = printInfo;
+                this.printCounter = printCounter;
                 this.workInfo = wInfo;
 
                 CreateConnections();
