@@ -487,15 +487,13 @@ namespace UltraDBC
             /// if one thread is enough
             if (srcStep >= sourceTable.Rows.Count && dstStep >= destinationTable.Rows.Count)
             {
-                CpuSliceParams myData = new CpuSliceParams()
+                CompareCpuSlice(new CpuSliceParams()
                 {
                     sourceOffset = 0,
                     sourceLength = sourceTable.Rows.Count,
                     destinationOffset = 0,
                     destinationLength = destinationTable.Rows.Count
-                };
-
-                CompareCpuSlice(myData);
+                });
             }
             else
             {
