@@ -35,7 +35,7 @@ namespace UltraDBC
         public String table;
         public String login;
         public String password;
-        public Boolean windowsAutientification;
+        public Boolean windowsAuthentication;
 
         public String SchemaTable
         {

@@ -93,7 +93,7 @@ namespace UltraDBC
                 table = table[3],
                 login = login?[0],
                 password = login?[1],
-                windowsAutientification = login == null
+                windowsAuthentication = login == null
             };
         }
 

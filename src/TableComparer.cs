@@ -344,7 +344,7 @@ namespace UltraDBC
             builder.ApplicationName= "ZMComparer";
             builder.InitialCatalog = workInfo.sourceData.db;
             // construct source connection string                        
-            if (builder.IntegratedSecurity = workInfo.sourceData.windowsAutientification)
+            if (builder.IntegratedSecurity = workInfo.sourceData.windowsAuthentication)
                 sourceConnection.ConnectionString = builder.ConnectionString;
             else
             {
@@ -360,7 +360,7 @@ namespace UltraDBC
             builder.WorkstationID = Environment.MachineName;
             builder.ApplicationName = "UltraDBC";
             builder.InitialCatalog = workInfo.destinationData.db;
-            if (builder.IntegratedSecurity = workInfo.destinationData.windowsAutientification)
+            if (builder.IntegratedSecurity = workInfo.destinationData.windowsAuthentication)
                 destinationConnection.ConnectionString = builder.ConnectionString;
             else
             {
